@@ -760,27 +760,29 @@ namespace PlantUpdate.Classes
                                     }
                                 }
                             }
+
+                            // Insert New Records from temp to remote, and delete temp table. 
+                            // Inside the loop, because the next module's CreateTempTable drops
+                            // t_SM_History with whatever it holds.
+                            using (SqlCommand cmdUpdatePlantSM_History = conPlant.CreateCommand())
+                            {
+                                // The dedupe key is MachineID, Item, CompleteDT and TransType.
+                                cmdUpdatePlantSM_History.CommandText = "INSERT INTO[dbo].[SM_History] SELECT t.*from t_SM_History t LEFT OUTER JOIN SM_History a ON t.MachineID = a.MachineID AND t.Item = a.Item AND t.CompleteDT = a.CompleteDT AND t.TransType = a.TransType WHERE a.Item IS NULL; DROP TABLE[dbo].[t_SM_History]";
+                                try
+                                {
+                                    cmdUpdatePlantSM_History.ExecuteNonQuery();
+                                }
+                                catch (Exception ex) // Catch any problem errors
+                                {
+                                    E_ExceptionHandler("Problem inserting into plant SM_History, connection " + ConnectionName + ".", ex, ERR_UPDATE_SM_HISTORY);
+                                }
+                            }
                         }
                         catch (Exception ex) // Catch any problem errors
                         {
                             E_ExceptionHandler("Problem applying a filter to dvRemoteMachine, connection " + ConnectionName + ".", ex, ERR_UPDATE_SM_HISTORY);
                         }
                     }
-                }
-            }
-
-            // Insert New Records from temp to remote, and delete temp table. 
-            using (SqlCommand cmdUpdatePlantSM_History = conPlant.CreateCommand())
-            {
-                // The dedupe key is MachineID, Item, CompleteDT and TransType.
-                cmdUpdatePlantSM_History.CommandText = "INSERT INTO[dbo].[SM_History] SELECT t.*from t_SM_History t LEFT OUTER JOIN SM_History a ON t.MachineID = a.MachineID AND t.Item = a.Item AND t.CompleteDT = a.CompleteDT AND t.TransType = a.TransType WHERE a.Item IS NULL; DROP TABLE[dbo].[t_SM_History]";
-                try
-                {
-                    cmdUpdatePlantSM_History.ExecuteNonQuery();
-                }
-                catch (Exception ex) // Catch any problem errors
-                {
-                    E_ExceptionHandler("Problem inserting into plant SM_History, connection " + ConnectionName + ".", ex, ERR_UPDATE_SM_HISTORY);
                 }
             }
         }
