@@ -79,8 +79,8 @@ namespace PlantUpdate.Classes
         public const ushort ERR_UPDATE_ALARM_SEVERITIES = 1010;
         public const ushort ERR_UPDATE_ALARM_LOOKUP = 1011;
         public const ushort ERR_UPDATE_ALARM_HISTORY = 1012;
-        public const ushort ERR_UPDATE_SM_PARAM = 1012;
-        public const ushort ERR_UPDATE_SM_HISTORY = 1012;
+        public const ushort ERR_UPDATE_SM_PARAM = 1016;
+        public const ushort ERR_UPDATE_SM_HISTORY = 1017;
         public const ushort ERR_UPDATE_TBL_ID_DT = 1013;
         public const ushort ERR_UPDATE_PLANT_PROD = 1014;
         public const ushort ERR_UPDATE_PLANT_MACHINE = 1015;
@@ -595,7 +595,7 @@ namespace PlantUpdate.Classes
                 }
                 catch (Exception ex) // Catch any problem errors
                 {
-                    E_ExceptionHandler("Problem applying a filter to dvRemoteMachine, connection " + ConnectionName + ".", ex, ERR_UPDATE_ALARM_HISTORY);
+                    E_ExceptionHandler("Problem applying a filter to dvRemoteMachine, connection " + ConnectionName + ".", ex, ERR_UPDATE_SM_PARAM);
                 }
 
                 // Foreach orw in source_machine, update destination machine for each unique ID_S, Module
