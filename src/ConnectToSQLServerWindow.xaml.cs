@@ -99,18 +99,18 @@ namespace PlantUpdate
                     UpdateDB.UpdatePlantMachine();
                 }
 
-                UpdateDB.closeMachineConnetion();
-                UpdateDB.closePlantConnetion();
+                UpdateDB.closeMachineConnection();
+                UpdateDB.closePlantConnection();
                 // An error that repeats in the next pass is then logged once.
                 UpdateDB.UpdateErrMem[i] = UpdateDB.UpdateErr[i];
                 UpdateDB.FirstCycleDone[i] = true;
             }
 
             tbLastUpdate.Text = "Last update " + DateTime.Now.ToString();
-            if (!UpdateDB.WindowHiddendOnce)
+            if (!UpdateDB.WindowHiddenOnce)
             {
                 WindowState = WindowState.Minimized;
-                UpdateDB.WindowHiddendOnce = true;
+                UpdateDB.WindowHiddenOnce = true;
             }
 
             passTimer.Start();

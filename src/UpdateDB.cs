@@ -61,7 +61,7 @@ namespace PlantUpdate.Classes
         public static byte[] pingBuffer = Encoding.ASCII.GetBytes("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa");
 
         public static PingReply pingReply;
-        public static bool WindowHiddendOnce;
+        public static bool WindowHiddenOnce;
 
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace PlantUpdate.Classes
             }
         }
 
-        public static void closePlantConnetion()
+        public static void closePlantConnection()
         {
             try
             {
@@ -174,7 +174,7 @@ namespace PlantUpdate.Classes
             return true;
         }
 
-        public static void closeMachineConnetion()
+        public static void closeMachineConnection()
         {
             try
             {
