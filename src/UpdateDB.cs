@@ -414,17 +414,17 @@ namespace PlantUpdate.Classes
         public static void UpdatePlantAlarmLookup()
         {
             // Copy from Machiene to temp table
-            using (SqlCommand cmdMachineAlarmSeverityDesc = conMachine.CreateCommand())
+            using (SqlCommand cmdMachineAlarmLookup = conMachine.CreateCommand())
             {
-                cmdMachineAlarmSeverityDesc.CommandType = System.Data.CommandType.Text;
-                cmdMachineAlarmSeverityDesc.CommandText = "SELECT *  FROM [alarm_lookup] WHERE MachineType = (SELECT[MachineType] FROM[MachineLookup] WHERE ID_S = @ID_S AND Module = 0)";
+                cmdMachineAlarmLookup.CommandType = System.Data.CommandType.Text;
+                cmdMachineAlarmLookup.CommandText = "SELECT *  FROM [alarm_lookup] WHERE MachineType = (SELECT[MachineType] FROM[MachineLookup] WHERE ID_S = @ID_S AND Module = 0)";
 
                 // Prep the command input variables
-                cmdMachineAlarmSeverityDesc.Parameters.Add("@ID_S", SqlDbType.VarChar, 20);
-                cmdMachineAlarmSeverityDesc.Parameters["@ID_S"].Value = RemoteID_S;
+                cmdMachineAlarmLookup.Parameters.Add("@ID_S", SqlDbType.VarChar, 20);
+                cmdMachineAlarmLookup.Parameters["@ID_S"].Value = RemoteID_S;
 
                 // Fill dataTable with records that qualify
-                using (SqlDataAdapter daMachineAlarmLookup = new System.Data.SqlClient.SqlDataAdapter(cmdMachineAlarmSeverityDesc))
+                using (SqlDataAdapter daMachineAlarmLookup = new System.Data.SqlClient.SqlDataAdapter(cmdMachineAlarmLookup))
                 {
                     using (DataTable dtMachineAlarmLookup = new System.Data.DataTable())
                     {
@@ -562,14 +562,14 @@ namespace PlantUpdate.Classes
             }
 
             // Insert New Records from temp to remote, and delete temp table. 
-            using (SqlCommand cmdMachineAlarmHist = conPlant.CreateCommand())
+            using (SqlCommand cmdUpdatePlantAlarmHist = conPlant.CreateCommand())
             {
                 // The dedupe key is MachineID, date_time, number and module. This key is what
                 // drops the boundary rows read again by the inclusive window.
-                cmdMachineAlarmHist.CommandText = "INSERT INTO[dbo].[alarm_history] SELECT t.*from t_alarm_history t LEFT OUTER JOIN alarm_history ON t.MachineID = alarm_history.MachineID AND t.date_time = alarm_history.date_time AND t.number = alarm_history.number AND t.module = alarm_history.module WHERE alarm_history.MachineID IS NULL; DROP TABLE[dbo].[t_alarm_history]";
+                cmdUpdatePlantAlarmHist.CommandText = "INSERT INTO[dbo].[alarm_history] SELECT t.*from t_alarm_history t LEFT OUTER JOIN alarm_history ON t.MachineID = alarm_history.MachineID AND t.date_time = alarm_history.date_time AND t.number = alarm_history.number AND t.module = alarm_history.module WHERE alarm_history.MachineID IS NULL; DROP TABLE[dbo].[t_alarm_history]";
                 try
                 {
-                    cmdMachineAlarmHist.ExecuteNonQuery();
+                    cmdUpdatePlantAlarmHist.ExecuteNonQuery();
                 }
                 catch (Exception ex) // Catch any problem errors
                 {
@@ -587,11 +587,11 @@ namespace PlantUpdate.Classes
         /// </summary>
         public static void UpdateSM_Param()
         {
-            using (DataView dvRemoteMachine = new DataView(dtPlantMachine))
+            using (DataView dvPlantMachine = new DataView(dtPlantMachine))
             {
                 try
                 {
-                    dvRemoteMachine.RowFilter = "ID_S = '" + RemoteID_S + "'";
+                    dvPlantMachine.RowFilter = "ID_S = '" + RemoteID_S + "'";
                 }
                 catch (Exception ex) // Catch any problem errors
                 {
@@ -599,7 +599,7 @@ namespace PlantUpdate.Classes
                 }
 
                 // Foreach orw in source_machine, update destination machine for each unique ID_S, Module
-                foreach (DataRowView dr in dvRemoteMachine)
+                foreach (DataRowView dr in dvPlantMachine)
                 {// Copy from Machine to temp table
                     using (SqlCommand cmdMachineSM_Param = conMachine.CreateCommand())
                     {
@@ -967,12 +967,12 @@ namespace PlantUpdate.Classes
             }
 
             // Insert New Records from temp to remote, and delete temp table. 
-            using (SqlCommand cmdUpdateTbl_ID_DT = conPlant.CreateCommand())
+            using (SqlCommand cmdUpdatePlantProd = conPlant.CreateCommand())
             {
-                cmdUpdateTbl_ID_DT.CommandText = "INSERT INTO[dbo].[" + TableName + "] SELECT t.* FROM t_" + TableName + " t LEFT OUTER JOIN [" + TableName + "] a ON t.MachineID = a.MachineID AND t.LoadID = a.LoadID AND t.EndDT = a.EndDT WHERE a.MachineID IS NULL; DROP TABLE[dbo].[t_" + TableName + "]";
+                cmdUpdatePlantProd.CommandText = "INSERT INTO[dbo].[" + TableName + "] SELECT t.* FROM t_" + TableName + " t LEFT OUTER JOIN [" + TableName + "] a ON t.MachineID = a.MachineID AND t.LoadID = a.LoadID AND t.EndDT = a.EndDT WHERE a.MachineID IS NULL; DROP TABLE[dbo].[t_" + TableName + "]";
                 try
                 {
-                    cmdUpdateTbl_ID_DT.ExecuteNonQuery();
+                    cmdUpdatePlantProd.ExecuteNonQuery();
                 }
                 catch (Exception ex) // Catch any problem errors
                 {
