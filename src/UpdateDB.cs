@@ -312,11 +312,6 @@ namespace PlantUpdate.Classes
                 // OBJECT_ID with type 'U' matches only a user table, so the DROP is skipped when
                 // no staging table exists.
                 string createSqlTemplate = "IF OBJECT_ID('t_" + TableName + "', 'U') IS NOT NULL DROP TABLE t_" + TableName + "; CREATE TABLE {0} ({1})";
-                StringBuilder sbColumns = new StringBuilder();
-                foreach (ColumnInfo columnInfo in columns)
-                {
-                    sbColumns.Append(columnInfo.ToString());
-                }
                 // Column definitions are joined by commas, and the DROP guard runs in the same
                 // batch as the CREATE.
                 command.CommandText = string.Format(createSqlTemplate, "t_" + TableName, string.Join(",", columns.Select(c => c.ToString()).ToArray()));
