@@ -9,8 +9,8 @@ namespace PlantUpdate
     using PlantUpdate.Classes;
 
     /// <summary>
-    /// The program's window. It runs the copy pass on its own thread, because UpdateDB writes to
-    /// tbLastUpdate and tbHistorical directly and calls DoEvents.
+    /// The program's window. It runs the copy pass on the window's thread, because UpdateDB writes
+    /// to tbLastUpdate and tbHistorical directly and calls DoEvents.
     /// </summary>
     public partial class ConnectToSQLServerWindow : Window
     {
